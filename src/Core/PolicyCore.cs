@@ -42,7 +42,7 @@ namespace RoguelikeUnlimitedLevelProgression.Core
         public static bool InExtendedScope(in AdvanceInputs i)
         {
             return i.ModEnabled && !i.IsAi && i.IsRoguelikeCharacter && i.IsRoguelikeMode
-                   && i.NetworkKnown;   // networked instance implies multiplayer -> excluded
+                   && !i.IsMultiplayer;   // networked instance implies multiplayer -> excluded
         }
 
         /// <summary>

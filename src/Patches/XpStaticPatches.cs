@@ -97,31 +97,4 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             return false;
         }
     }
-
-    /* CharacterOwner: empilha o Character da chamada no escopo por Prefix+Finalizer; o
-       original sempre roda. */
-    public static class ScopePatches
-    {
-        /// <summary>
-        /// __state tells the finalizer whether this call pushed, so Pop only ever matches a Push
-        /// and the scope stack stays balanced.
-        /// </summary>
-        public static bool PrefixCharacterOwner(Character __instance, out bool __state)
-        {
-            __state = false;
-            if (ReferenceEquals(__instance, null)) return Log.Vanilla("CharacterOwner", "character=null");
-            if (!ExtensionScope.AppliesTo(__instance)) return true; /* sem escopo: original intocado */
-            __state = ExtensionScope.Push(__instance);
-            return true; /* original sempre: a extensão nunca altera o valor */
-        }
-
-        /// <summary>
-        /// Harmony runs finalizers when the original throws as well, so an exception cannot skip
-        /// the pop.
-        /// </summary>
-        public static void FinalizerCharacterOwner(bool __state)
-        {
-            if (__state) ExtensionScope.Pop();
-        }
-    }
 }

@@ -15,6 +15,19 @@ internal static class ExtensionScope
     // personagem roguelike + modo roguelike + singleplayer.
     public static bool AppliesTo(Character? c)
     {
+        if (!TryGetSession(c, out bool networked)) return false;
+        if (networked) return Log.Refuse("escopo", "multiplayer efetivo=True");
+        return true;
+    }
+
+    /// <summary>
+    /// The same checks as AppliesTo up to the network: false, with the refusal logged, when the
+    /// character is outside the extension or the session is undetermined; otherwise true, with
+    /// <paramref name="active"/> telling that a networked session is being played.
+    /// </summary>
+    public static bool TryGetSession(Character? c, out bool active)
+    {
+        active = false;
         if (c == null) return Log.Refuse("escopo", "character=null");
         try
         {
@@ -27,7 +40,7 @@ internal static class ExtensionScope
             return Log.Refuse("escopo", $"leitura do personagem falhou: {e.GetType().Name}: {e.Message}");
         }
         if (!GameState.IsRoguelikeMode()) return Log.Refuse("escopo", "modo roguelike=False");
-        if (GameState.IsMultiplayer()) return Log.Refuse("escopo", "multiplayer efetivo=True");
+        if (!GameState.TryGetMultiplayer(out active)) return Log.Refuse("escopo", "rede indeterminada");
         return true;
     }
 

@@ -20,23 +20,35 @@ internal static class GameState
     /// </summary>
     public static bool IsMultiplayer()
     {
+        if (!TryGetMultiplayer(out bool mp)) return true;
+        if (mp) Log.Refuse("rede", "Root.PlayingMultiplayer=True");
+        return mp;
+    }
+
+    /// <summary>
+    /// Reads Root.PlayingMultiplayer through the same chain. False when a link is null or the read
+    /// throws: the session is undetermined and the refusal is logged as in IsMultiplayer.
+    /// </summary>
+    public static bool TryGetMultiplayer(out bool multiplayer)
+    {
+        // An undetermined session stays multiplayer; UnknownNetwork answers true, so it is negated.
+        multiplayer = true;
         try
         {
             NetworkingManager? mgr = NetworkingManager.Instance;
-            if (mgr == null) return UnknownNetwork("NetworkingManager.Instance=null");
+            if (mgr == null) return !UnknownNetwork("NetworkingManager.Instance=null");
             NetworkManager? net = mgr.NetworkManager;
-            if (net == null) return UnknownNetwork("NetworkManager=null");
+            if (net == null) return !UnknownNetwork("NetworkManager=null");
             // The Root is read through the Observer<Root> view of the NetworkManager.
             Root? root = ((Burst2Flame.Observable.Observer<Root>)net).Root;
-            if (root == null) return UnknownNetwork("Root=null");
-            bool mp = root.PlayingMultiplayer;
-            Log.InfoOnce($"estado de rede: Root.PlayingMultiplayer={mp}");
-            if (mp) Log.Refuse("rede", "Root.PlayingMultiplayer=True");
-            return mp;
+            if (root == null) return !UnknownNetwork("Root=null");
+            multiplayer = root.PlayingMultiplayer;
+            Log.InfoOnce($"estado de rede: Root.PlayingMultiplayer={multiplayer}");
+            return true;
         }
         catch (System.Exception e)
         {
-            return UnknownNetwork($"leitura indisponivel: {e.GetType().Name}: {e.Message}");
+            return !UnknownNetwork($"leitura indisponivel: {e.GetType().Name}: {e.Message}");
         }
     }
 

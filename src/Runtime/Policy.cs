@@ -107,7 +107,7 @@ public static class Policy
 
         // Only a plain Ok accept with Verbose off skips the detail line; every refusal is logged
         // on every call.
-        if (allow && denial == AdvanceDenial.Ok && !PluginState.Verbose) return;
+        if (allow && denial == AdvanceDenial.None && !PluginState.Verbose) return;
         Log.Info($"politica: allow={allow} motivo={denial} enabled={i.ModEnabled} nivel={i.Level} capVanilla={i.VanillaCap} " +
                  $"personagemRoguelike={i.IsRoguelikeCharacter} modoRoguelike={i.IsRoguelikeMode} " +
                  $"ia={i.IsAi} multiplayer={i.IsMultiplayer} alvos={i.TargetsPresent} " +
@@ -121,6 +121,38 @@ public static class Policy
     {
         PluginState.LastDenial = motivo;
         Log.Refuse("politica", $"chamada sem decisao: {motivo}", once: false);
+    }
+
+    /// <summary>
+    /// The level a build-code import keeps: the declared one when BuildCodePolicyCore allows it,
+    /// else null, the refusal logged, and the game's clamped level stays.
+    /// </summary>
+    public static double? BuildCodeLevelOverride(double declared, double assigned)
+    {
+        try
+        {
+            BuildCodeLevelInputs i = default;
+            i.ModEnabled = PluginState.Enabled;
+            i.TargetsPresent = PluginState.GameplayGroupApplied;
+            i.CurveUsable = XpBackend.EnsureReady();
+            i.NetworkKnown = GameState.TryGetMultiplayer(out bool multiplayer) && !multiplayer;
+            i.IsRoguelikeMode = GameState.IsRoguelikeMode();
+            i.VanillaCap = 20;
+            i.SafetyBound = i.CurveUsable ? XpBackend.SafetyBound : 0;
+            // The cap in force above 20: without a voluntary cap the safety bound stands in, since
+            // ShouldPreserve denies a cap at or under the vanilla one.
+            i.VoluntaryCap = PluginState.MaxLevelConfig > 0 ? PluginState.MaxLevelConfig : i.SafetyBound;
+            i.BuildCodeLevel = declared;
+            i.AssignedLevel = assigned;
+            if (BuildCodePolicyCore.ShouldPreserve(in i, out BuildCodeDenial denial)) return declared;
+            Log.Refuse("buildcode", $"nivel declarado {declared} nao preservado: {denial} (atribuido={assigned})", once: false);
+            return null;
+        }
+        catch (System.Exception e)
+        {
+            Log.Refuse("buildcode", $"falha na decisao: {e.GetType().Name}: {e.Message}; clamp vanilla mantido", once: false);
+            return null;
+        }
     }
 
     // Ponto unico que troca o valor vanilla do nivel maximo pelo teto efetivo;
