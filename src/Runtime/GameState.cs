@@ -6,12 +6,12 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime;
 internal static class GameState
 {
     // Null ou falha de leitura significa "rede indisponivel/indeterminada",
-    // nunca "single player confirmado". Fail-closed: trata como multiplayer,
-    // e os chamadores caem no caminho vanilla.
+    // nunca "single player confirmado". Fail-closed: trata como multiplayer
+    // indeterminado (false), e os chamadores caem no caminho vanilla.
     private static bool UnknownNetwork(string reason)
     {
         Log.Refuse("rede", $"{reason}; multiplayer efetivo=True (fail-closed)");
-        return true;
+        return false;
     }
 
     /// <summary>
@@ -31,24 +31,24 @@ internal static class GameState
     /// </summary>
     public static bool TryGetMultiplayer(out bool multiplayer)
     {
-        // An undetermined session stays multiplayer; UnknownNetwork answers true, so it is negated.
+        // An undetermined session stays multiplayer.
         multiplayer = true;
         try
         {
             NetworkingManager? mgr = NetworkingManager.Instance;
-            if (mgr == null) return !UnknownNetwork("NetworkingManager.Instance=null");
+            if (mgr == null) return UnknownNetwork("NetworkingManager.Instance=null");
             NetworkManager? net = mgr.NetworkManager;
-            if (net == null) return !UnknownNetwork("NetworkManager=null");
+            if (net == null) return UnknownNetwork("NetworkManager=null");
             // The Root is read through the Observer<Root> view of the NetworkManager.
             Root? root = ((Burst2Flame.Observable.Observer<Root>)net).Root;
-            if (root == null) return !UnknownNetwork("Root=null");
+            if (root == null) return UnknownNetwork("Root=null");
             multiplayer = root.PlayingMultiplayer;
             Log.InfoOnce($"estado de rede: Root.PlayingMultiplayer={multiplayer}");
             return true;
         }
         catch (System.Exception e)
         {
-            return !UnknownNetwork($"leitura indisponivel: {e.GetType().Name}: {e.Message}");
+            return UnknownNetwork($"leitura indisponivel: {e.GetType().Name}: {e.Message}");
         }
     }
 
