@@ -49,6 +49,8 @@ public class BuildCodeTests
         i.BuildCodeLevel = 500;
         Assert.True(BuildCodePolicyCore.ShouldPreserve(in i, out d));
         Assert.Equal(BuildCodeDenial.None, d);
+        i.VoluntaryCap = 0;
+        Assert.True(BuildCodePolicyCore.ShouldPreserve(in i, out d));
         i.BuildCodeLevel = 501;
         Assert.False(BuildCodePolicyCore.ShouldPreserve(in i, out d));
         Assert.Equal(BuildCodeDenial.SafetyBound, d);

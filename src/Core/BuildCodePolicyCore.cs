@@ -50,7 +50,8 @@ namespace RoguelikeUnlimitedLevelProgression.Core
             }
             if (!i.NetworkKnown) { denial = BuildCodeDenial.NetworkUnavailable; return false; }
             if (!i.IsRoguelikeMode) { denial = BuildCodeDenial.WrongMode; return false; }
-            if (i.VoluntaryCap <= i.VanillaCap) { denial = BuildCodeDenial.VoluntaryCap; return false; }
+            // A voluntary cap of 0 means none; only a cap at or under the vanilla one denies.
+            if (i.VoluntaryCap > 0 && i.VoluntaryCap <= i.VanillaCap) { denial = BuildCodeDenial.VoluntaryCap; return false; }
             // Only a strict rise is preserved; a decoded level equal to the assigned one is
             // NoClamp.
             if (i.BuildCodeLevel <= i.AssignedLevel) { denial = BuildCodeDenial.NoClamp; return false; }

@@ -57,8 +57,8 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
                 Reflect.Method(typeof(XpStaticPatches), "PrefixLevelIndex"));
             // One prefix/finalizer pair serves the four owner targets below, so each of them
             // pushes and pops the character scope.
-            var owner = Reflect.Method(typeof(ScopePatches), "PrefixCharacterOwner");
-            var ownerFin = Reflect.Method(typeof(ScopePatches), "FinalizerCharacterOwner");
+            var owner = Handler(typeof(ScopePatches), "PrefixCharacterOwner");
+            var ownerFin = Handler(typeof(ScopePatches), "FinalizerCharacterOwner");
             AddPlan("Character.get_Experience", Reflect.PropertyGetter(cType, "Experience"),
                 owner, null, finalizer: ownerFin);
             AddPlan("Character.get_ExpForNextLevel", Reflect.PropertyGetter(cType, "ExpForNextLevel"),
@@ -68,18 +68,18 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             AddPlan("Character.GiveExperience", Reflect.Method(cType, "GiveExperience", typeof(float), typeof(bool)),
                 owner, null, finalizer: ownerFin);
             AddPlan("InventoryManager.RefreshHealthbars", Reflect.Method(iType, "RefreshHealthbars"),
-                Reflect.Method(typeof(InventoryManagerPatches), "Prefix"),
-                Reflect.Method(typeof(InventoryManagerPatches), "Postfix"), null,
-                Reflect.Method(typeof(InventoryManagerPatches), "Finalizer"));
+                Handler(typeof(InventoryManagerPatches), "Prefix"),
+                Handler(typeof(InventoryManagerPatches), "Postfix"), null,
+                Handler(typeof(InventoryManagerPatches), "Finalizer"));
             AddPlan("Skillbar.UpdateExpBar", Reflect.Method(sType, "UpdateExpBar"),
-                Reflect.Method(typeof(SkillbarPatches), "Prefix"), null, null,
-                Reflect.Method(typeof(SkillbarPatches), "Finalizer"));
+                Handler(typeof(SkillbarPatches), "Prefix"), null, null,
+                Handler(typeof(SkillbarPatches), "Finalizer"));
 
             AddPlan("RoguelikeManager.GetSkillChoices", Reflect.Method(rmType, "GetSkillChoices"),
                 Reflect.Method(typeof(RewardQueryPatches), "PrefixSkillChoices"));
             AddPlan("RoguelikeManager.GetItemChoices", Reflect.Method(rmType, "GetItemChoices"),
-                Reflect.Method(typeof(RewardQueryPatches), "PrefixItemChoices"),
-                Reflect.Method(typeof(RewardQueryPatches), "PostfixItemChoices"));
+                Handler(typeof(RewardQueryPatches), "PrefixItemChoices"),
+                Handler(typeof(RewardQueryPatches), "PostfixItemChoices"));
             AddPlan("RoguelikeManager.GetRoguelikeLevelsNeededCount",
                 Reflect.Method(rmType, "GetRoguelikeLevelsNeededCount"), null,
                 Reflect.Method(typeof(RewardQueryPatches), "PostfixNeededCount"));
@@ -96,7 +96,15 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             outPlans = plans; outMissing = missing; return true;
 
             // A handler that fails to resolve also counts as missing, with the "#handler" suffix.
-            // A renamed patch method therefore blocks application just like an absent game method.
+            // A renamed patch method therefore blocks application just like an absent game method:
+            // AddPlan catches a plan left with no handler, Handler one of a target's several.
+            MethodInfo Handler(Type patches, string name)
+            {
+                var handler = Reflect.Method(patches, name);
+                if (handler == null) missing.Add(patches.Name + "." + name + "#handler");
+                return handler;
+            }
+
             void AddPlan(string id, MethodBase target,
                 MethodInfo prefix = null, MethodInfo postfix = null,
                 MethodInfo transpiler = null, MethodInfo finalizer = null)

@@ -184,8 +184,8 @@ internal static class LedgerService
     }
 
     /// <summary>
-    /// Without a preset guid the ledger is left as it is. An unusable ledger is replaced by a fresh
-    /// document, and any earlier receipts are dropped.
+    /// Without a preset guid or a store the ledger is left as it is. An unusable ledger is
+    /// replaced by a fresh document, and any earlier receipts are dropped.
     /// </summary>
     public static void OnPresetSyncSuccessByGuid(string? guid, string? presetGuid)
     {
@@ -195,6 +195,7 @@ internal static class LedgerService
             return;
         }
         if (guid == null) return;
+        if (_store == null) { Log.Error($"Ledger sem armazenamento: run de {guid} NAO resetada"); return; }
         lock (_gate)
         {
             LedgerDocument? existing = EnsureLoaded(guid, presetGuid!);

@@ -139,9 +139,7 @@ public static class Policy
             i.IsRoguelikeMode = GameState.IsRoguelikeMode();
             i.VanillaCap = 20;
             i.SafetyBound = i.CurveUsable ? XpBackend.SafetyBound : 0;
-            // The cap in force above 20: without a voluntary cap the safety bound stands in, since
-            // ShouldPreserve denies a cap at or under the vanilla one.
-            i.VoluntaryCap = PluginState.MaxLevelConfig > 0 ? PluginState.MaxLevelConfig : i.SafetyBound;
+            i.VoluntaryCap = PluginState.MaxLevelConfig;
             i.BuildCodeLevel = declared;
             i.AssignedLevel = assigned;
             if (BuildCodePolicyCore.ShouldPreserve(in i, out BuildCodeDenial denial)) return declared;
