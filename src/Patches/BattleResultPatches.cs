@@ -65,7 +65,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
                 LastApplied = false;
                 return false;
             }
-            // R-ULLP-15: padrão ausente OU ambíguo faz o patch ser recusado.
+            // Padrão ausente OU ambíguo faz o patch ser recusado.
             if (count > 1)
             {
                 failure = "correspondencia ambigua: " + count.ToString() + " janelas casaram";

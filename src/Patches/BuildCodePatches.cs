@@ -58,7 +58,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             return true;
         }
 
-        // R-ULLP-1: o nível declarado no build code prevalece sobre o clamp vanilla
+        // O nível declarado no build code prevalece sobre o clamp vanilla
         // quando a política pede.
         public static void Postfix(object __instance, Character __result)
         {

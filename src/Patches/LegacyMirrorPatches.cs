@@ -6,7 +6,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
 {
     public static class LegacyMirrorPatches
     {
-        // R-ULLP-30: prefixo do espelho legado. Para nível > 20 dentro do escopo da
+        // Prefixo do espelho legado. Para nível > 20 dentro do escopo da
         // sessão, grava OldExperience limitado ao nível 20, agenda o save do personagem
         // e pula o corpo vanilla.
         public static bool Prefix(Character __instance, float val)

@@ -21,7 +21,7 @@ internal static class PluginState
     // Grupo de gameplay aplicado de verdade pelo Harmony neste ciclo de Awake.
     public static bool GameplayGroupApplied;
 
-    // RLP-2: ultima razao registrada de recusa/no-op da ampliacao, para leitura
+    // Ultima razao registrada de recusa/no-op da ampliacao, para leitura
     // sob demanda sem Verbose e sem spam por frame.
     public static string? LastDenial;
 

@@ -23,7 +23,7 @@ public static class Policy
 
         if (character == null)
         {
-            // RLP-2: a recusa aparece como no-op seguro com motivo nomeado.
+            // A recusa aparece como no-op seguro com motivo nomeado.
             DiagnoseOnce("character=null");
             return false;
         }
@@ -98,7 +98,7 @@ public static class Policy
         return i;
     }
 
-    // RLP-2: o motivo mais recente fica sempre gravado (observavel sob demanda
+    // O motivo mais recente fica sempre gravado (observavel sob demanda
     // sem Verbose); o log detalhado por chamada so e omitido para aceite Ok
     // sem Verbose.
     private static void Diagnose(in AdvanceInputs i, AdvanceDenial denial, bool allow)

@@ -73,7 +73,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
                 return LedgerLoadStatus.Corrupted;
             }
             // Recusa divergência de identidade, em vez de aceitar um ledger de outro
-            // save/preset (R-ULLP-27). Comparação ordinal case-insensitive.
+            // save/preset. Comparação ordinal case-insensitive.
             if (!string.IsNullOrEmpty(expectedPresetGuid) && !string.IsNullOrEmpty(doc.PresetGuid) &&
                 !string.Equals(doc.PresetGuid, expectedPresetGuid, StringComparison.OrdinalIgnoreCase))
             {

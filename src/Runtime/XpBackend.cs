@@ -27,7 +27,6 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             return PluginState.RewardQueryLevel;
         }
 
-        // R-ULLP-2, R-ULLP-5, R-ULLP-13.
         public static bool EnsureReady()
         {
             // Only success latches. After a failure every call retries, and WarnOnce keeps the log
@@ -104,7 +103,6 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             return n;
         }
 
-        // R-ULLP-6.
         public static int PointsPerLevelFor(Character c)
         {
             int ppl = PointsPerLevel > 0 ? PointsPerLevel : 1;
@@ -120,7 +118,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             return ppl;
         }
 
-        // R-ULLP-1: true apenas para nível inteiro > 20 com valor finito usável.
+        // True apenas para nível inteiro > 20 com valor finito usável.
         public static bool TryFloor(int level, out double value)
         {
             value = 0.0;
@@ -139,7 +137,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             return XpCurve.IsUsableNumber(value) && value > 0.0;
         }
 
-        // Inversa de F estendida de xp, nível retornado como double (R-ULLP-3).
+        // Inversa de F estendida de xp, nível retornado como double.
         public static bool TryLevelFromXp(float xp, out double level)
         {
             level = 0.0;
@@ -174,7 +172,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             return XpCurve.Floor(Floor20, Transition20, n) + frac * Transition20;
         }
 
-        // R-ULLP-7: próximo nível representável. Recusa quando F(L+1) ou F(L+2) sai
+        // Próximo nível representável. Recusa quando F(L+1) ou F(L+2) sai
         // de double usável, quando F(L+1) não é estritamente menor que F(L+2) ou quando
         // a inversa em F(L+2) não devolve L+2 dentro de +/-1e-6.
         public static bool NextLevelRepresentable(int currentLevel, out string detail)
@@ -234,7 +232,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             return true;
         }
 
-        // R-ULLP-7: o stat budget do próximo nível fica dentro de int.MaxValue-2 usando
+        // O stat budget do próximo nível fica dentro de int.MaxValue-2 usando
         // acumulação em long.
         public static bool StatBudgetOk(int nextLevel, int pointsPerLevel, out string detail)
         {
@@ -253,7 +251,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
                 detail = "soma de pontos excede int32: " + pts.ToString();
                 return false;
             }
-            // Campos de stat são float e só representam inteiros exatos até 2^24 (R-ULLP-6).
+            // Campos de stat são float e só representam inteiros exatos até 2^24.
             if (pts > 16777216L)
             {
                 detail = "soma de pontos excede o inteiro exato de float (2^24): " + pts.ToString();
