@@ -36,9 +36,9 @@ namespace RoguelikeUnlimitedLevelProgression.Core
 
             // Also rejects a transition too small to change floor20 at double precision. Example:
             // 1e20 + 1 equals 1e20, so it is unusable.
-            var endApproxost = floor20 + transition;
-            if (!IsUsableNumber(endApproxost)) return false;
-            if (!(endApproxost > floor20)) return false;
+            var floor21 = floor20 + transition;
+            if (!IsUsableNumber(floor21)) return false;
+            if (!(floor21 > floor20)) return false;
 
             return true;
         }

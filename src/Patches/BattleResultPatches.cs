@@ -22,7 +22,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
     public sealed class BattleResultTarget
     {
         public MethodInfo GetLevel;
-        public MethodInfo GetRoguelikeSettings;
+        public MethodInfo GetSettingsManager;
         public FieldInfo RoguelikeManagerField;
         public FieldInfo RoguelikeMaxLevelField;
         public MethodInfo GiveExperience;
@@ -153,7 +153,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             // callvirt Character::get_Level
             if (ins[i + 1].opcode != OpCodes.Callvirt || !SameMethod(ins[i + 1].operand, t.GetLevel)) return false;
             // call GlobalSettingsManager::get_instance
-            if (ins[i + 2].opcode != OpCodes.Call || !SameMethod(ins[i + 2].operand, t.GetRoguelikeSettings)) return false;
+            if (ins[i + 2].opcode != OpCodes.Call || !SameMethod(ins[i + 2].operand, t.GetSettingsManager)) return false;
             // ldfld GlobalSettingsManager::roguelikeManager
             if (ins[i + 3].opcode != OpCodes.Ldfld || !SameField(ins[i + 3].operand, t.RoguelikeManagerField)) return false;
             // ldfld RoguelikeSettings::RoguelikeMaxLevel
@@ -271,7 +271,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             missing = null;
             BattleResultTarget t = new BattleResultTarget();
             t.GetLevel = Reflect.PropertyGetter(typeof(Character), "Level");
-            t.GetRoguelikeSettings = Reflect.Method(typeof(GlobalSettingsManager), "get_instance", Array.Empty<Type>());
+            t.GetSettingsManager = Reflect.Method(typeof(GlobalSettingsManager), "get_instance", Array.Empty<Type>());
             t.RoguelikeManagerField = Reflect.Field(typeof(GlobalSettingsManager), "roguelikeManager");
             t.RoguelikeMaxLevelField = Reflect.Field(typeof(RoguelikeSettings), "RoguelikeMaxLevel");
             t.GiveExperience = Reflect.Method(typeof(Character), "GiveExperience", new Type[] { typeof(float), typeof(bool) });
@@ -283,7 +283,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             t.CanAdvance = Reflect.Method(typeof(Policy), "CanAdvance", new Type[] { typeof(Character), typeof(RoguelikeSettings) });
             List<string> miss = new List<string>();
             if (t.GetLevel == null) miss.Add("Character::get_Level");
-            if (t.GetRoguelikeSettings == null) miss.Add("GlobalSettingsManager::get_instance");
+            if (t.GetSettingsManager == null) miss.Add("GlobalSettingsManager::get_instance");
             if (t.RoguelikeManagerField == null) miss.Add("GlobalSettingsManager::roguelikeManager");
             if (t.RoguelikeMaxLevelField == null) miss.Add("RoguelikeSettings::RoguelikeMaxLevel");
             if (t.GiveExperience == null) miss.Add("Character::GiveExperience");

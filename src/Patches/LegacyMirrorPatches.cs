@@ -15,17 +15,17 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             // returns decides that.
             if ((object)__instance == null) return Log.Vanilla("CharacterOwner", "character=null");
             if (val <= 20f) return Log.Vanilla("Mirror", "nivel <= 20 (mirror vanilla)");  // comportamento original
-            bool active;
-            if (!ExtensionScope.TryGetSession(__instance, out active))
+            bool networked;
+            if (!ExtensionScope.TryGetSession(__instance, out networked))
             {
                 // With no session, the vanilla body always runs unchanged.
                 return true;   // fora do escopo da sessão, NUNCA mexe
             }
             try
             {
-                // In an active session with a character that isn't owned, vanilla is skipped and
+                // In a networked session with a character that isn't owned, vanilla is skipped and
                 // nothing is written or saved.
-                if (active && !__instance.Owned) return false;   // personagem não possuído: pula
+                if (networked && !__instance.Owned) return false;   // personagem não possuído: pula
                 // Unloaded characters skip the OldExperience write but still get a save queued.
                 if (__instance.IsLoaded)
                 {

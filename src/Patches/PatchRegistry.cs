@@ -230,12 +230,12 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
                 var dropMethod = Reflect.Method(typeof(GameLogic), "GetCharacterLootDropModifier");
                 var dropInfo = dropMethod == null ? null : Harmony.GetPatchInfo(dropMethod);
                 // Only reads whether another owner id patched the method; nothing here changes it.
-                bool dropFinOwner = dropInfo != null && dropInfo.Owners.Contains("com.obberix.roguelikedebugger");
+                bool debuggerLootModifier = dropInfo != null && dropInfo.Owners.Contains("com.obberix.roguelikedebugger");
                 // Assembly location and module version id identify which game build was actually
                 // loaded.
                 Log.Info("ownership [" + origin + "]: gameplay=" + mine + "/" + plans.Count
                     + " resultPatched=" + rootPatched
-                    + " debuggerLootModifier=" + dropFinOwner
+                    + " debuggerLootModifier=" + debuggerLootModifier
                     + " assembly=" + typeof(Root).Assembly.Location
                     + " mvid=" + typeof(Root).Module.ModuleVersionId);
                 if (rootPatched) Log.Refuse("ownership/" + origin,

@@ -23,11 +23,11 @@ internal static class ExtensionScope
     /// <summary>
     /// The same checks as AppliesTo up to the network: false, with the refusal logged, when the
     /// character is outside the extension or the session is undetermined; otherwise true, with
-    /// <paramref name="active"/> telling that a networked session is being played.
+    /// <paramref name="networked"/> telling that a networked session is being played.
     /// </summary>
-    public static bool TryGetSession(Character? c, out bool active)
+    public static bool TryGetSession(Character? c, out bool networked)
     {
-        active = false;
+        networked = false;
         if (c == null) return Log.Refuse("escopo", "character=null");
         try
         {
@@ -40,7 +40,7 @@ internal static class ExtensionScope
             return Log.Refuse("escopo", $"leitura do personagem falhou: {e.GetType().Name}: {e.Message}");
         }
         if (!GameState.IsRoguelikeMode()) return Log.Refuse("escopo", "modo roguelike=False");
-        if (!GameState.TryGetMultiplayer(out active)) return Log.Refuse("escopo", "rede indeterminada");
+        if (!GameState.TryGetMultiplayer(out networked)) return Log.Refuse("escopo", "rede indeterminada");
         return true;
     }
 

@@ -24,7 +24,7 @@ public static class Policy
         if (character == null)
         {
             // A recusa aparece como no-op seguro com motivo nomeado.
-            DiagnoseOnce("character=null");
+            DiagnoseUndecided("character=null");
             return false;
         }
 
@@ -34,7 +34,7 @@ public static class Policy
         {
             // Falha montando as entradas: comparacao vanilla pura (fail-closed).
             Log.Error($"Policy.CanAdvance: falha ao montar entradas ({e.GetType().Name}: {e.Message}); usando comparacao vanilla");
-            DiagnoseOnce($"falha ao montar entradas: {e.GetType().Name}");
+            DiagnoseUndecided($"falha ao montar entradas: {e.GetType().Name}");
             // For example, at level 20 with a cap of 20 this returns false.
             return Fallback(character, vanillaCap);
         }
@@ -45,7 +45,7 @@ public static class Policy
         catch (System.Exception e)
         {
             Log.Error($"Policy.CanAdvance: falha na decisao ({e.GetType().Name}: {e.Message}); usando comparacao vanilla");
-            DiagnoseOnce($"falha na decisao: {e.GetType().Name}");
+            DiagnoseUndecided($"falha na decisao: {e.GetType().Name}");
             return Fallback(character, vanillaCap);
         }
 
@@ -117,10 +117,10 @@ public static class Policy
 
     // Registro do trilho de diagnostico para as saidas que NAO decidem nivel:
     // nunca silencioso.
-    private static void DiagnoseOnce(string motivo)
+    private static void DiagnoseUndecided(string reason)
     {
-        PluginState.LastDenial = motivo;
-        Log.Refuse("politica", $"chamada sem decisao: {motivo}", once: false);
+        PluginState.LastDenial = reason;
+        Log.Refuse("politica", $"chamada sem decisao: {reason}", once: false);
     }
 
     /// <summary>
