@@ -76,12 +76,11 @@ namespace RoguelikeUnlimitedLevelProgression.Core
         /// </summary>
         public static double EffectiveMaxLevel(in AdvanceInputs i)
         {
-            double safety = i.SafetyBound > 0 ? (double)i.SafetyBound
-                            : (i.VanillaMaxLevel > 0 ? i.VanillaMaxLevel : (double)XpCurve.VanillaCapLevel);
-            double raw = safety;
+            double raw = i.SafetyBound > 0 ? i.SafetyBound
+                         : (i.VanillaMaxLevel > 0 ? i.VanillaMaxLevel : XpCurve.VanillaCapLevel);
             // The voluntary cap can only lower the bound. Safety falls back to VanillaMaxLevel,
             // then to 20.
-            if (i.VoluntaryCap > 0 && (double)i.VoluntaryCap < raw) raw = i.VoluntaryCap;
+            if (i.VoluntaryCap > 0 && i.VoluntaryCap < raw) raw = i.VoluntaryCap;
 
             // The result never drops below the current level, or below a larger saved level while
             // loading. Example: safety 30, cap 25, level 27 gives 27.

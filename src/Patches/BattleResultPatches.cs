@@ -50,8 +50,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             // counted, not just the first, so ambiguity can be detected.
             for (int i = 0; i + 5 < r.Count; i++)
             {
-                string why;
-                if (WindowMatches(r, i, t, out why))
+                if (WindowMatches(r, i, t, out _))
                 {
                     count++;
                     if (first < 0) first = i;

@@ -24,7 +24,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             {
                 Log.Info("pos-batalha: hook entrou; victory=" + victory
                     + " lista=" + (roguelikeCharactersToLevel == null ? "null" : roguelikeCharactersToLevel.Count.ToString())
-                    + " enabled=" + (PluginState.Enabled) + " grupo=" + (PluginState.GameplayGroupApplied));
+                    + " enabled=" + PluginState.Enabled + " grupo=" + PluginState.GameplayGroupApplied);
                 // FirstHook and the ownership check run before any test, so every entry to the
                 // hook leaves a trace, whether won or lost.
                 PatchRegistryEvidence.FirstHook("PostBattleManager.OpenPostBattleMenu");
@@ -37,10 +37,9 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
                 if (!PluginState.Enabled) { Deny("General.Enabled=False"); return; }
                 if (!PluginState.GameplayGroupApplied) { Deny("GameplayGroupApplied=False"); return; }
                 if (!GameState.IsRoguelikeMode()) { Deny("IsRoguelikeMode=False"); return; }
-                bool multi;
                 // Only an undetermined session is refused; single- and multiplayer sessions both
                 // continue.
-                if (!GameState.TryGetMultiplayer(out multi))
+                if (!GameState.TryGetMultiplayer(out _))
                 {
                     Deny("sessao de rede indeterminada"); return;
                 }

@@ -11,7 +11,7 @@ public static class Policy
     public static bool CanAdvance(Character? character, RoguelikeSettings? settings)
     {
         // Registra, uma vez, a evidencia de que o hook esta vivo.
-        Runtime.PatchRegistryEvidence.FirstHook("Policy.CanAdvance");
+        PatchRegistryEvidence.FirstHook("Policy.CanAdvance");
         // 20 is used when settings are null or cannot be read, so the fallback comparison never
         // allows more than the vanilla level.
         int vanillaCap = 20;
@@ -85,12 +85,11 @@ public static class Policy
         i.SafetyBound = xpOk ? XpBackend.SafetyBound : 0;
         if (xpOk)
         {
-            string? curveErr;
-            i.NextLevelRepresentable = XpBackend.NextLevelRepresentable(i.Level, out curveErr);
+            i.NextLevelRepresentable = XpBackend.NextLevelRepresentable(i.Level, out _);
             int ppl = XpBackend.PointsPerLevelFor(character);
             // The budget is checked for the level about to be reached, Level+1, not for the
             // current one.
-            i.StatBudgetOk = XpBackend.StatBudgetOk(i.Level + 1, ppl, out curveErr);
+            i.StatBudgetOk = XpBackend.StatBudgetOk(i.Level + 1, ppl, out _);
         }
         // Alvos: evidencia de aplicacao completa pelo PatchRegistry. Avancar
         // de nivel e gameplay: exige o grupo INTEIRO.

@@ -49,8 +49,8 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
                 double floor20 = f20;
                 // The transition is computed in double. Example: F20=1000 and F21=1100 give
                 // D20=100.
-                double transition = (double)f21 - (double)f20;
-                if (!XpCurve.CurveUsable(floor20, (double)transition))
+                double transition = f21 - floor20;
+                if (!XpCurve.CurveUsable(floor20, transition))
                 {
                     LastError = "parametros vanilla invalidos: F20=" + f20.ToString("R") +
                                 " F21=" + f21.ToString("R") + " D20=" + transition.ToString("R") +
@@ -60,11 +60,11 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
                 }
 
                 Floor20 = floor20;
-                Transition20 = (double)transition;
+                Transition20 = transition;
                 PointsPerLevel = DefaultPointsPerLevel();
                 // The bound uses the global points per level only. Per-character extras are not
                 // included.
-                SafetyBound = XpCurve.SafetyBoundLevel(floor20, (double)transition, PointsPerLevel);
+                SafetyBound = XpCurve.SafetyBoundLevel(floor20, transition, PointsPerLevel);
                 // This is text for the log only. It feeds no computation.
                 BoundFormula = "min(20+floor((1e30-F20)/D20), 1+2^24/pontosPorNivel, 1+(int.MaxValue-2)/pontosPorNivel) com F20=" +
                     floor20.ToString("R") + " D20=" + transition.ToString("R") + " pontosPorNivel=" + PointsPerLevel.ToString() +
@@ -157,7 +157,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             if (!XpCurve.IsUsableNumber(level) || level <= 20f) return false;
             // frac lies in [0,1). Example: 25.5 gives n=25 and frac=0.5, so the result is
             // F(25)+0.5*D20.
-            int n = (int)Math.Floor((double)level);
+            int n = (int)Math.Floor(level);
             double frac = level - n;
             double v = XpCurve.Floor(Floor20, Transition20, n) + frac * Transition20;
             return XpCurve.IsUsableNumber(v);
@@ -167,7 +167,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
         public static double XpFromLevel(float level)
         {
             // There is no Ready or range guard here. Callers must check TryXpFromLevel first.
-            int n = (int)Math.Floor((double)level);
+            int n = (int)Math.Floor(level);
             double frac = level - n;
             return XpCurve.Floor(Floor20, Transition20, n) + frac * Transition20;
         }
@@ -245,7 +245,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             }
             // Multiplied in long. Example: nextLevel=1,000,001 and 20 points per level give
             // 20,000,000, which exceeds 2^24=16,777,216 and is refused.
-            long pts = ((long)(nextLevel - 1)) * (long)pointsPerLevel;
+            long pts = (long)(nextLevel - 1) * pointsPerLevel;
             if (pts > 2147483645L)
             {
                 detail = "soma de pontos excede int32: " + pts.ToString();
