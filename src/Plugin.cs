@@ -1,6 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
+using RoguelikeUnlimitedLevelProgression.Core;
 using RoguelikeUnlimitedLevelProgression.Patches;
 using RoguelikeUnlimitedLevelProgression.Runtime;
 
@@ -88,7 +89,7 @@ public class Plugin : BaseUnityPlugin
             "Progression", "MaxLevel", 0,
             "Teto voluntario de nivel. 0 = sem teto de gameplay configurado. Valores positivos precisam ser >= 21. Reduzir NAO rebaixa personagens ja salvos.");
         var queryLevel = Config.Bind(
-            "Rewards", "RewardQueryLevel", 20,
+            "Rewards", "RewardQueryLevel", XpCurve.VanillaCapLevel,
             "Nivel de consulta (1..30) das chances de skill e do pool de equipamento nos level-ups acima de 20. Mantem o patamar configurado em vez de extrapolar as curvas.");
         var verbose = Config.Bind(
             "Diagnostics", "Verbose", false,

@@ -1,5 +1,6 @@
 using System;
 using HarmonyLib;
+using RoguelikeUnlimitedLevelProgression.Core;
 using RoguelikeUnlimitedLevelProgression.Runtime;
 
 namespace RoguelikeUnlimitedLevelProgression.Patches
@@ -14,7 +15,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             // Harmony runs the vanilla body only when this returns true, so whatever Log.Vanilla
             // returns decides that.
             if ((object)__instance == null) return Log.Vanilla("CharacterOwner", "character=null");
-            if (val <= 20f) return Log.Vanilla("Mirror", "nivel <= 20 (mirror vanilla)");  // comportamento original
+            if (val <= XpCurve.VanillaCapLevel) return Log.Vanilla("Mirror", "nivel <= 20 (mirror vanilla)");  // comportamento original
             bool networked;
             if (!ExtensionScope.TryGetSession(__instance, out networked))
             {
@@ -30,7 +31,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
                 if (__instance.IsLoaded)
                 {
                     // OldExperience limitado ao nível 20, independente de XpBackend.Ready.
-                    __instance.OldExperience = OldExperienceConverter.GetOldExperienceFromLevel(20f);
+                    __instance.OldExperience = OldExperienceConverter.GetOldExperienceFromLevel(XpCurve.VanillaCapLevel);
                 }
                 __instance.QueueCharacterSave(false);
                 if (PluginState.Verbose) Log.Info("Mirror legado limitado ao nivel 20 para " + __instance.CharacterName + " (ExperienceLevel=" + val.ToString("R") + ")");

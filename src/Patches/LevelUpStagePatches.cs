@@ -1,4 +1,5 @@
 using System;
+using RoguelikeUnlimitedLevelProgression.Core;
 using RoguelikeUnlimitedLevelProgression.Runtime;
 
 namespace RoguelikeUnlimitedLevelProgression.Patches
@@ -18,7 +19,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
                 if (__result == null || __result.SkillChoices.Count > 0) return;
                 if (!ExtensionScope.AppliesTo(character)) return;
                 int level = character.Level;
-                if (level <= 20) { Log.Refuse("recibo", "nivel " + level + " <= 20 (janela vanilla)"); return; }
+                if (level <= XpCurve.VanillaCapLevel) { Log.Refuse("recibo", "nivel " + level + " <= 20 (janela vanilla)"); return; }
                 string? error;
                 if (!LedgerService.TryRecordSkippedSkill(character, level, out error))
                 {

@@ -218,14 +218,14 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
                     // Harmony returns null for a method with no patches, which is counted as a
                     // missing owner.
                     var info = Harmony.GetPatchInfo(p.Target);
-                    if (info != null && info.Owners.Contains("com.obberix.roguelikeunlimitedlevelprogression")) mine++;
+                    if (info != null && info.Owners.Contains(Plugin.PluginGuid)) mine++;
                     else Log.Refuse("ownership/" + origin, "owner ausente em " + p.Id, true);
                 }
                 var rootMethod = Reflect.Method(typeof(Root), "SendGameCompleteFromServer");
                 var rootInfo = rootMethod == null ? null : Harmony.GetPatchInfo(rootMethod);
                 // This mod must never own a patch on Root.SendGameCompleteFromServer; finding one
                 // is logged as a refusal below.
-                bool rootPatched = rootInfo != null && rootInfo.Owners.Contains("com.obberix.roguelikeunlimitedlevelprogression");
+                bool rootPatched = rootInfo != null && rootInfo.Owners.Contains(Plugin.PluginGuid);
                 /* Registra se o depurador possui patches em GetCharacterLootDropModifier. */
                 var dropMethod = Reflect.Method(typeof(GameLogic), "GetCharacterLootDropModifier");
                 var dropInfo = dropMethod == null ? null : Harmony.GetPatchInfo(dropMethod);
@@ -249,7 +249,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
 
         private static void Rollback(Harmony harmony, int count)
         {
-            try { Harmony.UnpatchID("com.obberix.roguelikeunlimitedlevelprogression"); }
+            try { Harmony.UnpatchID(Plugin.PluginGuid); }
             catch (Exception exc)
             {
                 Log.Error("rollback falhou: " + exc.GetType().Name + ": " + exc.Message);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using RoguelikeUnlimitedLevelProgression.Core;
 using RoguelikeUnlimitedLevelProgression.Runtime;
 
 namespace RoguelikeUnlimitedLevelProgression.Patches
@@ -53,7 +54,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
         /// </summary>
         internal static bool Substitute(string origin, Character character, ref int level)
         {
-            if (level <= 20) return Log.Refuse(origin, "nivel " + level + " <= 20 (consulta vanilla)");
+            if (level <= XpCurve.VanillaCapLevel) return Log.Refuse(origin, "nivel " + level + " <= 20 (consulta vanilla)");
             if (!ExtensionScope.AppliesTo(character)) return false;
             level = XpBackend.CapLevelForQueries();
             return true;

@@ -22,7 +22,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             if (!XpBackend.TryFloor(level, out result))
                 return Log.Vanilla("XP.Floor", !XpBackend.Ready
                     ? "backend nao pronto"
-                    : level <= 20 ? "nivel <= 20 (curva vanilla)" : "piso calculado nao finito");
+                    : level <= XpCurve.VanillaCapLevel ? "nivel <= 20 (curva vanilla)" : "piso calculado nao finito");
             __result = (float)result;
             return false;
         }
@@ -35,7 +35,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             if (!XpBackend.TryTransition(level, out result))
                 return Log.Vanilla("XP.Next", !XpBackend.Ready
                     ? "backend nao pronto"
-                    : level <= 20 ? "nivel <= 20 (curva vanilla)" : "transicao calculada invalida");
+                    : level <= XpCurve.VanillaCapLevel ? "nivel <= 20 (curva vanilla)" : "transicao calculada invalida");
             __result = (float)result;
             return false;
         }
@@ -68,7 +68,7 @@ namespace RoguelikeUnlimitedLevelProgression.Patches
             // backend.
             if (!XpCurve.IsUsableNumber(level))
                 return Log.Vanilla("XP.XpFromLevel", "nivel nao finito");
-            if (level <= 20f)
+            if (level <= XpCurve.VanillaCapLevel)
                 return Log.Vanilla("XP.XpFromLevel", "nivel <= 20 (curva vanilla)");
             if (!XpBackend.Ready) return Log.Vanilla("XP", "backend nao pronto");
             double result = XpBackend.XpFromLevel(level);

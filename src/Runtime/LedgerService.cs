@@ -153,7 +153,7 @@ internal static class LedgerService
             // When AddReceipt turns down this ordinal, the call still returns true and nothing is
             // saved.
             int ordinal = doc.NextOrdinal();
-            if (!doc.AddReceipt(ordinal, earnedLevel, "empty_skill_pool")) return true;
+            if (!doc.AddReceipt(ordinal, earnedLevel, ReceiptReasons.EmptySkillPool)) return true;
             try
             {
                 _store!.Save(doc);
@@ -168,7 +168,7 @@ internal static class LedgerService
                 Log.Error($"Recibo de skill nao gravado para {guid}: {error}");
                 return false;
             }
-            Log.Info($"Recibo de skill registrado: guid={guid} ordinal={ordinal} nivel={earnedLevel} motivo=empty_skill_pool (S={doc.SkippedSkillCount})");
+            Log.Info($"Recibo de skill registrado: guid={guid} ordinal={ordinal} nivel={earnedLevel} motivo={ReceiptReasons.EmptySkillPool} (S={doc.SkippedSkillCount})");
             return true;
         }
     }

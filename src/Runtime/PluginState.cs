@@ -1,3 +1,5 @@
+using RoguelikeUnlimitedLevelProgression.Core;
+
 namespace RoguelikeUnlimitedLevelProgression.Runtime;
 
 // Estado de plugin resetado no Awake.
@@ -13,7 +15,7 @@ internal static class PluginState
 
     // Consulta secundaria fixa para chance de skill e pool de equipamento.
     // 20 = patamar vanilla; valores fora de 1..30 sao limitados e logados.
-    public static int RewardQueryLevel = 20;
+    public static int RewardQueryLevel = XpCurve.VanillaCapLevel;
 
     // Diagnostico verboso (carga, primeira chamada da politica, nunca por frame).
     public static bool Verbose;
@@ -30,7 +32,7 @@ internal static class PluginState
     {
         Enabled = true;
         MaxLevelConfig = 0;
-        RewardQueryLevel = 20;
+        RewardQueryLevel = XpCurve.VanillaCapLevel;
         Verbose = false;
         GameplayGroupApplied = false;
         LastDenial = null;

@@ -14,7 +14,7 @@ public static class Policy
         PatchRegistryEvidence.FirstHook("Policy.CanAdvance");
         // 20 is used when settings are null or cannot be read, so the fallback comparison never
         // allows more than the vanilla level.
-        int vanillaCap = 20;
+        int vanillaCap = XpCurve.VanillaCapLevel;
         try { if (settings != null) vanillaCap = settings.RoguelikeMaxLevel; }
         catch (System.Exception e)
         {
@@ -136,7 +136,7 @@ public static class Policy
             i.CurveUsable = XpBackend.EnsureReady();
             i.NetworkKnown = GameState.TryGetMultiplayer(out bool multiplayer) && !multiplayer;
             i.IsRoguelikeMode = GameState.IsRoguelikeMode();
-            i.VanillaCap = 20;
+            i.VanillaCap = XpCurve.VanillaCapLevel;
             i.SafetyBound = i.CurveUsable ? XpBackend.SafetyBound : 0;
             i.VoluntaryCap = PluginState.MaxLevelConfig;
             i.BuildCodeLevel = declared;
@@ -206,7 +206,7 @@ public static class Policy
                 IsMultiplayer = false,         // multiplayer ja entra em attachReady
                 IsRoguelikeMode = true,
                 Level = character.Level,
-                VanillaCap = 20,
+                VanillaCap = XpCurve.VanillaCapLevel,
                 VoluntaryCap = attachReady ? PluginState.MaxLevelConfig : 0,
                 SafetyBound = attachReady ? XpBackend.SafetyBound : 0,
                 VanillaMaxLevel = vanillaValue,

@@ -137,7 +137,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             // Every call gets a fresh RunId. The schema version is fixed at 1.
             return new LedgerDocument
             {
-                SchemaVersion = 1,
+                SchemaVersion = LedgerDocument.SupportedSchemaVersion,
                 CharacterGuid = characterGuid ?? "",
                 RunId = System.Guid.NewGuid().ToString(),
                 PresetGuid = presetGuid ?? "",

@@ -41,8 +41,8 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
                 float f20, f21;
                 try
                 {
-                    f20 = Character.GetExperienceFloorForLevel(20);
-                    f21 = Character.GetExperienceFloorForLevel(21);
+                    f20 = Character.GetExperienceFloorForLevel(XpCurve.VanillaCapLevel);
+                    f21 = Character.GetExperienceFloorForLevel(XpCurve.VanillaCapLevel + 1);
                 }
                 finally { _suppressed = false; }
 
@@ -123,7 +123,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
         {
             value = 0.0;
             // Levels up to 20 stay with vanilla, so this returns false for them even when Ready.
-            if (!Ready || level <= 20) return false;
+            if (!Ready || level <= XpCurve.VanillaCapLevel) return false;
             value = XpCurve.Floor(Floor20, Transition20, level);
             return XpCurve.IsUsableNumber(value);
         }
@@ -132,7 +132,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
         public static bool TryTransition(int level, out double value)
         {
             value = 0.0;
-            if (!Ready || level <= 20) return false;
+            if (!Ready || level <= XpCurve.VanillaCapLevel) return false;
             value = XpCurve.Transition(Transition20, level);
             return XpCurve.IsUsableNumber(value) && value > 0.0;
         }
@@ -154,7 +154,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
         public static bool TryXpFromLevel(float level)
         {
             if (!Ready) return false;
-            if (!XpCurve.IsUsableNumber(level) || level <= 20f) return false;
+            if (!XpCurve.IsUsableNumber(level) || level <= XpCurve.VanillaCapLevel) return false;
             // frac lies in [0,1). Example: 25.5 gives n=25 and frac=0.5, so the result is
             // F(25)+0.5*D20.
             int n = (int)Math.Floor(level);
@@ -194,24 +194,24 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
             double fNext;
             // For next <= 20, TryFloor fails by design and that is not an error. fNext then stays
             // 0 and the later checks are skipped.
-            if (!TryFloor(next, out fNext) && next > 20)
+            if (!TryFloor(next, out fNext) && next > XpCurve.VanillaCapLevel)
             {
                 detail = "F(" + next.ToString() + ") nao finito";
                 return false;
             }
             double fNext2;
-            if (!TryFloor(next + 1, out fNext2) && next + 1 > 20)
+            if (!TryFloor(next + 1, out fNext2) && next + 1 > XpCurve.VanillaCapLevel)
             {
                 detail = "F(" + (next + 1).ToString() + ") nao finito";
                 return false;
             }
-            if (next > 20 && !(fNext2 > fNext))
+            if (next > XpCurve.VanillaCapLevel && !(fNext2 > fNext))
             {
                 detail = "F(" + next.ToString() + ")=" + fNext.ToString("R") +
                          " nao e estritamente menor que F(" + (next + 1).ToString() + ")=" + fNext2.ToString("R");
                 return false;
             }
-            if (next > 20)
+            if (next > XpCurve.VanillaCapLevel)
             {
                 double inv = XpCurve.LevelFromXp(Floor20, Transition20, fNext2);
                 // Both the integer index and the continuous inverse must land on L+2. The index
@@ -252,7 +252,7 @@ namespace RoguelikeUnlimitedLevelProgression.Runtime
                 return false;
             }
             // Campos de stat são float e só representam inteiros exatos até 2^24.
-            if (pts > 16777216L)
+            if (pts > XpCurve.FloatExactIntegerLimit)
             {
                 detail = "soma de pontos excede o inteiro exato de float (2^24): " + pts.ToString();
                 return false;
